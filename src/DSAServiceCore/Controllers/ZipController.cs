@@ -22,7 +22,7 @@ namespace DSAServiceCore.Controllers
             {
                 _zipArchive = new ZipArchive(zipDataStream, ZipArchiveMode.Read);
             }
-            catch (Exception e) when (e is ArgumentException || e is ArgumentNullException)
+            catch (Exception e) when (e is ArgumentException || e is ArgumentNullException || e is InvalidDataException)
             {
                 throw new InvalidZipException("Invalid ZIP", e);
             }

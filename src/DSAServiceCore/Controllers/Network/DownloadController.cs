@@ -7,6 +7,7 @@ using System.Runtime.ExceptionServices;
 using System.Threading.Tasks;
 using Intel.DSA.CommonCore.Interfaces;
 using Intel.DSA.CommonCore.Controllers.Network;
+using Intel.DSA.CommonCore.Models;
 using Intel.DSA.CommonCore.Models.Network;
 using Intel.DSA.CrossCommonCore.Models;
 using DSAServiceCore.Models;

@@ -114,4 +114,25 @@ namespace Intel.DSA.CommonCore.Models.Telemetry
         public IcipPathNotFoundException(string message) : base(message) { }
         public IcipPathNotFoundException(string message, Exception inner) : base(message, inner) { }
     }
+
+    public class DownloadCacheEmptyException : Exception
+    {
+        public DownloadCacheEmptyException() : base(string.Empty) { }
+        public DownloadCacheEmptyException(string message) : base(message) { }
+        public DownloadCacheEmptyException(string message, Exception inner) : base(message, inner) { }
+    }
+
+    public class InvalidPayloadUpdateException : Exception
+    {
+        public InvalidPayloadUpdateException() : base(string.Empty) { }
+        public InvalidPayloadUpdateException(string message) : base(message) { }
+        public InvalidPayloadUpdateException(string message, Exception inner) : base(message, inner) { }
+    }
+
+    public class ErrorPayloadUpdateException : Exception
+    {
+        public ErrorPayloadUpdateException() : base(string.Empty) { }
+        public ErrorPayloadUpdateException(string message) : base(message) { }
+        public ErrorPayloadUpdateException(string message, Exception inner) : base(message, inner) { }
+    }
 }

@@ -1,0 +1,11 @@
+namespace DSAServiceCore.Models
+{
+    public enum PayloadUpdateType
+    {
+        None,
+        Full,
+        Patch,
+        Invalid,
+        Error
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace Intel.DSA.CommonCore.Interfaces
+{
+    public interface ITime
+    {
+        DateTime UtcNow { get; }
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace Intel.DSA.CommonCore.Models.Exceptions
+{
+    public class FileNotSafeException : Exception
+    {
+        public FileNotSafeException(string message) : base(message) { }
+    }
+}

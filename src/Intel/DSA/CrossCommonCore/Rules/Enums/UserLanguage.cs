@@ -1,0 +1,11 @@
+namespace Intel.DSA.CrossCommonCore.Rules.Enums
+{
+    public enum UserLanguage
+    {
+        English,
+        French,
+        German,
+        Spanish,
+        Japanese
+    }
+}
