@@ -166,8 +166,7 @@ namespace DSAServiceCore.Controllers
 
         internal string ConvertFileNameToDiff(string fileName)
         {
-            var fileExtension = Path.GetExtension(fileName);
-            fileName = fileName.Replace(fileExtension, ".diff");
+            fileName = Path.ChangeExtension(fileName, ".diff");
 
             return fileName;
         }
