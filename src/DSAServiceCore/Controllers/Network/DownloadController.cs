@@ -39,6 +39,7 @@ namespace DSAServiceCore.Controllers.Network
                 {
                     ProductInfoHeaderValue dsaUserAgentPart1 = new ProductInfoHeaderValue(DsaUserAgent.ProgramName, DsaUserAgent.ProgramVersion);
                     ProductInfoHeaderValue dsaUserAgentPart2 = new ProductInfoHeaderValue(DsaUserAgent.Comment);
+                    httpClientWrapper.HttpClient.DefaultRequestHeaders.UserAgent.Clear();
                     httpClientWrapper.HttpClient.DefaultRequestHeaders.UserAgent.Add(dsaUserAgentPart1);
                     httpClientWrapper.HttpClient.DefaultRequestHeaders.UserAgent.Add(dsaUserAgentPart2);
                 }
@@ -60,19 +61,19 @@ namespace DSAServiceCore.Controllers.Network
 #region Constructors
         public DownloadController(DownloadCacheController downloadCache)
         {
-            InitializeSecurity();
-            InitializeHttpClients();
             _downloadCache = downloadCache;
             _logging = Intel.DSA.CommonCore.Global.Logging;
             _networkLogging = Intel.DSA.CommonCore.Global.NetworkLogging;
+            InitializeSecurity();
+            InitializeHttpClients();
         }
 
         public DownloadController(INetworkLogging logging, INetworkLogging networkLogging)
         {
-            InitializeSecurity();
-            InitializeHttpClients();
             _logging = logging;
             _networkLogging = networkLogging;
+            InitializeSecurity();
+            InitializeHttpClients();
         }
 
 #endregion
