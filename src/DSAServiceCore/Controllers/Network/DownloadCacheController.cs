@@ -29,6 +29,10 @@ namespace DSAServiceCore.Controllers.Network
         private ConcurrentDictionary<string, DownloadCache> _downloadCache;
         private readonly ISettingsRead _readOnlySettings;
         /// <summary>
+        /// Guards each read, change and save of the index file.
+        /// </summary>
+        private static readonly object _persistentCacheLock = new object();
+        /// <summary>
         /// Settable so the clock that drives staleness checks can be replaced.
         /// </summary>
         internal ITime Time { private get; set; }
@@ -235,22 +239,25 @@ namespace DSAServiceCore.Controllers.Network
                     LastModified = lastModified,
                     LastRetrieved = lastRetrieved
                 };
-                //remove old keys;
-                var peristentDownloadCache = GetPersistentDownloadCacheFromFile();
-                RemoveOldEntries(peristentDownloadCache);
-
-                //remove matching uri
-                for (int i = peristentDownloadCache.Count - 1; i >= 0; i--)
+                lock (_persistentCacheLock)
                 {
-                    if (peristentDownloadCache[i].Uri == uri)
-                    {
-                        peristentDownloadCache.RemoveAt(i);
-                    }
-                }
-                //add updated item to cache
-                peristentDownloadCache.Add(persistentCach);
+                    //remove old keys;
+                    var peristentDownloadCache = GetPersistentDownloadCacheFromFile();
+                    RemoveOldEntries(peristentDownloadCache);
 
-                SavePersistentDownloadCacheToFile(peristentDownloadCache);
+                    //remove matching uri
+                    for (int i = peristentDownloadCache.Count - 1; i >= 0; i--)
+                    {
+                        if (peristentDownloadCache[i].Uri == uri)
+                        {
+                            peristentDownloadCache.RemoveAt(i);
+                        }
+                    }
+                    //add updated item to cache
+                    peristentDownloadCache.Add(persistentCach);
+
+                    SavePersistentDownloadCacheToFile(peristentDownloadCache);
+                }
             }
             catch (Exception e)
             {
@@ -302,10 +309,13 @@ namespace DSAServiceCore.Controllers.Network
         {
             try
             {
-                var peristentDownloadCache = GetPersistentDownloadCacheFromFile();
-                //remove matching uri
-                peristentDownloadCache.RemoveAll(x => x.Uri == uriString);
-                SavePersistentDownloadCacheToFile(peristentDownloadCache);
+                lock (_persistentCacheLock)
+                {
+                    var peristentDownloadCache = GetPersistentDownloadCacheFromFile();
+                    //remove matching uri
+                    peristentDownloadCache.RemoveAll(x => x.Uri == uriString);
+                    SavePersistentDownloadCacheToFile(peristentDownloadCache);
+                }
 
                 // The persisted copy is already saved by this point, so a uri missing from memory
                 // is logged as an error but the disk removal stands.
