@@ -143,7 +143,7 @@ namespace DSAServiceCore.Controllers.Network
                     }
                 }
 
-                var peristentDownloadCache = new List<PersistentDownloadCacheItem>();
+                var persistentDownloadCacheItems = new List<PersistentDownloadCacheItem>();
                 var payloadUpdater = new PayloadUpdateController(Logging, Telemetry);
                 foreach (var persistentDownloadCacheInfo in persistentDownloadCacheInfoList)
                 {
@@ -160,9 +160,9 @@ namespace DSAServiceCore.Controllers.Network
                     // The payload id is recomputed from the bytes on disk, not read from the JSON,
                     // which holds only the fields of PersistentDownloadCacheInfo.
                     var payloadId = payloadUpdater.GetPayloadId(content);
-                    peristentDownloadCache.Add(new PersistentDownloadCacheItem(persistentDownloadCacheInfo, payloadId, content));
+                    persistentDownloadCacheItems.Add(new PersistentDownloadCacheItem(persistentDownloadCacheInfo, payloadId, content));
                 }
-                return peristentDownloadCache;
+                return persistentDownloadCacheItems;
             }
             catch (Exception e)
             {
@@ -171,7 +171,7 @@ namespace DSAServiceCore.Controllers.Network
             }
         }
 
-        private void SavePersistentDownloadCacheToFile(List<PersistentDownloadCacheItem> peristentDownloadCache)
+        private void SavePersistentDownloadCacheToFile(List<PersistentDownloadCacheItem> persistentDownloadCacheItems)
         {
             try
             {
@@ -200,7 +200,7 @@ namespace DSAServiceCore.Controllers.Network
                     return;
                 }
                 //Write content files first.
-                foreach (var persistentDownloadCache in peristentDownloadCache)
+                foreach (var persistentDownloadCache in persistentDownloadCacheItems)
                 {
                     var cacheContentPath = Path.Combine(dataPath, persistentDownloadCache.FileName);
                     safeFileResult = fsSafetyController.IsFileSafe(cacheContentPath);
@@ -216,7 +216,7 @@ namespace DSAServiceCore.Controllers.Network
                     var options = new JsonSerializerOptions { WriteIndented = true };
                     // Casting to the base type makes the serializer write only the base
                     // properties, so Content and PayloadId stay out of the index file.
-                    var jsonString = JsonSerializer.Serialize(peristentDownloadCache.Select(x => (PersistentDownloadCacheInfo)x), options);
+                    var jsonString = JsonSerializer.Serialize(persistentDownloadCacheItems.Select(x => (PersistentDownloadCacheInfo)x), options);
                     writer.Write(jsonString);
                 }
             }
@@ -230,7 +230,7 @@ namespace DSAServiceCore.Controllers.Network
         {
             try
             {
-                var persistentCach = new PersistentDownloadCacheItem()
+                var persistentCacheItem = new PersistentDownloadCacheItem()
                 {
                     Uri = uri,
                     PayloadId = payloadId,
@@ -242,21 +242,21 @@ namespace DSAServiceCore.Controllers.Network
                 lock (_persistentCacheLock)
                 {
                     //remove old keys;
-                    var peristentDownloadCache = GetPersistentDownloadCacheFromFile();
-                    RemoveOldEntries(peristentDownloadCache);
+                    var persistentDownloadCacheItems = GetPersistentDownloadCacheFromFile();
+                    RemoveOldEntries(persistentDownloadCacheItems);
 
                     //remove matching uri
-                    for (int i = peristentDownloadCache.Count - 1; i >= 0; i--)
+                    for (int i = persistentDownloadCacheItems.Count - 1; i >= 0; i--)
                     {
-                        if (peristentDownloadCache[i].Uri == uri)
+                        if (persistentDownloadCacheItems[i].Uri == uri)
                         {
-                            peristentDownloadCache.RemoveAt(i);
+                            persistentDownloadCacheItems.RemoveAt(i);
                         }
                     }
                     //add updated item to cache
-                    peristentDownloadCache.Add(persistentCach);
+                    persistentDownloadCacheItems.Add(persistentCacheItem);
 
-                    SavePersistentDownloadCacheToFile(peristentDownloadCache);
+                    SavePersistentDownloadCacheToFile(persistentDownloadCacheItems);
                 }
             }
             catch (Exception e)
@@ -311,10 +311,10 @@ namespace DSAServiceCore.Controllers.Network
             {
                 lock (_persistentCacheLock)
                 {
-                    var peristentDownloadCache = GetPersistentDownloadCacheFromFile();
+                    var persistentDownloadCacheItems = GetPersistentDownloadCacheFromFile();
                     //remove matching uri
-                    peristentDownloadCache.RemoveAll(x => x.Uri == uriString);
-                    SavePersistentDownloadCacheToFile(peristentDownloadCache);
+                    persistentDownloadCacheItems.RemoveAll(x => x.Uri == uriString);
+                    SavePersistentDownloadCacheToFile(persistentDownloadCacheItems);
                 }
 
                 // The persisted copy is already saved by this point, so a uri missing from memory
