@@ -37,11 +37,11 @@ namespace DSAServiceCore.Controllers.Network
                 _dsaUserAgent = value;
                 foreach (HttpClientWrapper httpClientWrapper in _httpClients)
                 {
-                    ProductInfoHeaderValue dsaUserAgentPart1 = new ProductInfoHeaderValue(DsaUserAgent.ProgramName, DsaUserAgent.ProgramVersion);
-                    ProductInfoHeaderValue dsaUserAgentPart2 = new ProductInfoHeaderValue(DsaUserAgent.Comment);
+                    ProductInfoHeaderValue dsaUserAgentProduct = new ProductInfoHeaderValue(DsaUserAgent.ProgramName, DsaUserAgent.ProgramVersion);
+                    ProductInfoHeaderValue dsaUserAgentComment = new ProductInfoHeaderValue(DsaUserAgent.Comment);
                     httpClientWrapper.HttpClient.DefaultRequestHeaders.UserAgent.Clear();
-                    httpClientWrapper.HttpClient.DefaultRequestHeaders.UserAgent.Add(dsaUserAgentPart1);
-                    httpClientWrapper.HttpClient.DefaultRequestHeaders.UserAgent.Add(dsaUserAgentPart2);
+                    httpClientWrapper.HttpClient.DefaultRequestHeaders.UserAgent.Add(dsaUserAgentProduct);
+                    httpClientWrapper.HttpClient.DefaultRequestHeaders.UserAgent.Add(dsaUserAgentComment);
                 }
             }
         }
