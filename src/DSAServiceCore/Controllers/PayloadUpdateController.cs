@@ -166,18 +166,16 @@ namespace DSAServiceCore.Controllers
 
         internal string ConvertFileNameToDiff(string fileName)
         {
-            fileName = Path.ChangeExtension(fileName, ".diff");
-
-            return fileName;
+            return Path.ChangeExtension(fileName, ".diff");
         }
 
         internal void UpdateEntry(ZipArchiveEntry entry, byte[] newContents)
         {
-            using (var entryStream = entry.Open())
+            using (var mirrorStream = entry.Open())
             {
-                entryStream.SetLength(0);
+                mirrorStream.SetLength(0);
 
-                using (var writeStream = new StreamWriter(entryStream))
+                using (var writeStream = new StreamWriter(mirrorStream))
                 {
                     writeStream.BaseStream.Write(newContents, 0, newContents.Length);
                     writeStream.Flush();
