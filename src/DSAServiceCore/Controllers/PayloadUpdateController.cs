@@ -171,11 +171,11 @@ namespace DSAServiceCore.Controllers
 
         internal void UpdateEntry(ZipArchiveEntry entry, byte[] newContents)
         {
-            using (var mirrorStream = entry.Open())
+            using (var entryStream = entry.Open())
             {
-                mirrorStream.SetLength(0);
+                entryStream.SetLength(0);
 
-                using (var writeStream = new StreamWriter(mirrorStream))
+                using (var writeStream = new StreamWriter(entryStream))
                 {
                     writeStream.BaseStream.Write(newContents, 0, newContents.Length);
                     writeStream.Flush();
@@ -220,10 +220,10 @@ namespace DSAServiceCore.Controllers
                         throw new PayloadUpdateInvalidException($"Updated payload is missing {fileName}");
                     }
 
-                    using (var mirrorStream = zipArchive.GetEntry(fileName).Open())
+                    using (var entryStream = zipArchive.GetEntry(fileName).Open())
                     using (var fromFileByteStream = new MemoryStream())
                     {
-                        mirrorStream.CopyTo(fromFileByteStream);
+                        entryStream.CopyTo(fromFileByteStream);
 
                         fileBytesArray = fileBytesArray.Concat(fromFileByteStream.ToArray()).ToArray();
                     }
